@@ -1,0 +1,6 @@
+using System;
+using System.IO;
+
+string config = Path.Combine(AppContext.BaseDirectory, "config");
+if (Directory.Exists(config)) Directory.Delete(config, true);
+Chests.Play(config);
