@@ -65,7 +65,7 @@ public sealed class MapWorld
         return pkg.GetArray();
     }
 
-    static int Count(System.Collections.BitArray bits) => bits.Cast<bool>().Count(b => b);
+    public static int Count(System.Collections.BitArray bits) => bits.Cast<bool>().Count(b => b);
 
     public static void Play(string config)
     {
