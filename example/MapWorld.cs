@@ -90,7 +90,7 @@ public sealed class MapWorld
         Console.WriteLine($"Explored on foot: {Count(map.m_explored)} pixels, of which the server got the {world.Server.m_explored.Sum(b => System.Numerics.BitOperations.PopCount(b))} it did not send");
         Console.WriteLine("Pins the server got: " + string.Join(", ", world.PinsGot().Select(p => $"{p.Name} rev {p.Revision}")));
         Console.WriteLine($"Status messages in that second: {world.Got(7).Count - statuses}");
-        Ship ship = new GameObject("Karve", typeof(ZNetView)).AddComponent<Ship>();
+        Ship ship = new GameObject("Longship", typeof(ZNetView)).AddComponent<Ship>();
         ship.GetComponent<ZNetView>().m_zdo = new ZDO { m_uid = new ZDOID(1001, 77) };
         ship.transform.position = new Vector3(500, 0, -200); ship.transform.eulerAngles = new Vector3(0, 90, 0);
         world.Player.m_ship = ship; world.Player.transform.position = ship.transform.position;

@@ -162,7 +162,7 @@ public class MapTests : PluginTest
         Assert.InRange(PerTwoSeconds(), 2, 3);
         BinaryReader status = world.Got(7).Last();
         Assert.Equal((80f, 100f, 12f, ""), (status.ReadSingle(), status.ReadSingle(), status.ReadSingle(), status.ReadString()));
-        Ship ship = new GameObject("Karve", typeof(ZNetView)).AddComponent<Ship>();
+        Ship ship = new GameObject("Longship", typeof(ZNetView)).AddComponent<Ship>();
         ship.GetComponent<ZNetView>().m_zdo = new ZDO { m_uid = new ZDOID(1001, 77) };
         ship.transform.position = new Vector3(500, 0, -200);
         ship.transform.eulerAngles = new Vector3(0, 90, 0);
