@@ -99,6 +99,7 @@ public class MapTests : PluginTest
         Host.Run(1);
         Assert.Equal((1 << 5) | 1, world.Server.m_explored[0]);
         Assert.Equal(1 << 1, world.Server.m_explored[4 * 1024 + 1]);
+        Assert.Equal(new[] { 0, 4 }, world.Got(3).Select(r => r.ReadInt32()).Order());
     }
 
     [Fact]
