@@ -235,14 +235,14 @@ public class Talker : MonoBehaviour
     public float m_normalDistance = 15;
 }
 
-public class UserInfo { public string Name; }
+public class UserInfo { }
 
 public class Chat : MonoBehaviour
 {
     public delegate void SendChatMessageRPCHandler(long target, bool privilege);
     public static Chat instance;
     /// <summary>The in-world texts shown, each with the object it is anchored to.</summary>
-    public readonly List<(GameObject anchor, Vector3 position, string text)> m_worldTexts = new();
+    public readonly List<(GameObject anchor, string text)> m_worldTexts = new();
     void Awake() => instance = this;
 
     /// <summary>The game's own send: one routed call to everybody.</summary>
@@ -261,12 +261,12 @@ public class Chat : MonoBehaviour
 
     public static void GetChatMessageData(string text, bool privilege, out UserInfo user, out string message)
     {
-        user = new UserInfo { Name = Player.m_localPlayer.name }; message = text;
+        user = new UserInfo(); message = text;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AddInworldText(GameObject go, long senderID, Vector3 position, Talker.Type type, UserInfo user, string text) =>
-        m_worldTexts.Add((go, position, text));
+        m_worldTexts.Add((go, text));
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SendPing(Vector3 position) =>
