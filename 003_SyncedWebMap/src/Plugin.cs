@@ -38,17 +38,17 @@ namespace SyncedWebMap {
   public sealed class Plugin : BaseUnityPlugin {
     public const string Id = "local.syncedwebmap";
     const string RpcName = Id + ".v1";
-    static readonly System.Reflection.FieldInfo ExploredField = AccessTools.Field(typeof(Minimap), "m_explored");
-    static readonly System.Reflection.FieldInfo OthersField = AccessTools.Field(typeof(Minimap), "m_exploredOthers");
-    static readonly System.Reflection.FieldInfo PinsField = AccessTools.Field(typeof(Minimap), "m_pins");
-    static readonly System.Reflection.FieldInfo SizeField = AccessTools.Field(typeof(Minimap), "m_textureSize");
-    static readonly System.Reflection.FieldInfo PixelField = AccessTools.Field(typeof(Minimap), "m_pixelSize");
-    static readonly System.Reflection.FieldInfo FogField = AccessTools.Field(typeof(Minimap), "m_fogTexture");
+    static readonly FieldInfo ExploredField = AccessTools.Field(typeof(Minimap), "m_explored");
+    static readonly FieldInfo OthersField = AccessTools.Field(typeof(Minimap), "m_exploredOthers");
+    static readonly FieldInfo PinsField = AccessTools.Field(typeof(Minimap), "m_pins");
+    static readonly FieldInfo SizeField = AccessTools.Field(typeof(Minimap), "m_textureSize");
+    static readonly FieldInfo PixelField = AccessTools.Field(typeof(Minimap), "m_pixelSize");
+    static readonly FieldInfo FogField = AccessTools.Field(typeof(Minimap), "m_fogTexture");
     static readonly Func<Minimap, int, int, bool> ExplorePixel =
       (Func<Minimap, int, int, bool>)Delegate.CreateDelegate(typeof(Func<Minimap, int, int, bool>),
         AccessTools.Method(typeof(Minimap), "Explore", new Type[] { typeof(int), typeof(int) }));
     static Plugin instance;
-    HarmonyLib.Harmony harmony;
+    Harmony harmony;
 
     float serverPlayerRadius;
     ConfigEntry<int> mapUpdatesPerSecond;
@@ -332,7 +332,7 @@ namespace SyncedWebMap {
           // radius is between 100 and 1000.
           if (world != ZNet.instance.GetWorldUID() || size != (int)SizeField.GetValue(loadedMap) || pixel != (float)PixelField.GetValue(loadedMap) ||
               !MapState.Finite(radius) || radius < 100f || radius > 1000f) return;
-          pinIds = new ClientPinIds(Path.Combine(new string[] { BepInEx.Paths.ConfigPath, "SyncedWebMap", "client",
+          pinIds = new ClientPinIds(Path.Combine(new string[] { Paths.ConfigPath, "SyncedWebMap", "client",
             world.ToString(), Player.m_localPlayer.GetPlayerID().ToString(), "pins.bin" }));
           clientState = new MapState(size, pixel); serverRadius = radius; serverPlayerRadius = 0f; welcomed = true;
         } else if (!welcomed) return;
