@@ -284,7 +284,7 @@ namespace SyncedWebMap {
         clientState.Merge(page, data);
         // Pages are 1024 bytes of 8 bits each, so page p starts at pixel p * 8192. With Size 2048,
         // pixel 16384 (page 2, bit 0) maps to x 0, y 8.
-        int start = page * 1024 * 8;
+        int start = page * MapState.PageBytes * 8;
         for (int i = 0; i < data.Length * 8; i++) if ((data[i / 8] & (1 << (i % 8))) != 0) {
           int pixel = start + i; changed |= ExplorePixel(loadedMap, pixel % clientState.Size, pixel / clientState.Size);
         }
@@ -306,7 +306,7 @@ namespace SyncedWebMap {
         // Two pages per tick are scanned round-robin. A page is queued for upload only when it
         // gained a bit not already in the client state.
         int page = scanPage++ % clientState.PageCount; byte[] data = clientState.Page(page); bool added = false;
-        int start = page * 1024 * 8;
+        int start = page * MapState.PageBytes * 8;
         for (int bit = 0; bit < data.Length * 8; bit++) if (explored[start + bit] || others[start + bit]) {
           byte old = data[bit / 8]; data[bit / 8] |= (byte)(1 << (bit % 8)); added |= old != data[bit / 8];
         }
@@ -393,10 +393,9 @@ namespace SyncedWebMap {
         // Before the first scan, ids come from the stored import-id table, so a pin loaded from
         // the save keeps the id it had before. After that, every new local pin gets a fresh Guid.
         string imported = ImportId(p), id = initialPins ? Guid.NewGuid().ToString("N") : pinIds.Find(imported);
-        Binding existing_binding;
         // The id is already bound to another pin, so this local pin is a duplicate and is removed
         // from the map.
-        if (bindings.TryGetValue(id, out existing_binding)) { loadedMap.RemovePin(p); continue; }
+        if (bindings.ContainsKey(id)) { loadedMap.RemovePin(p); continue; }
         if (bindings.Count >= 10000) break;
         // Clearing the owner marks the pin as local before it is bound.
         p.m_ownerID = 0; MapPin pin = ReadLocal(id, p, 0); pinIds.Remember(imported, id);
