@@ -130,11 +130,11 @@ namespace SyncedWebMap {
         if (__3 != Talker.Type.Normal || instance == null || !instance.welcomed ||
             Player.m_localPlayer == null) return true;
         Player owner = Player.GetAllPlayers().FirstOrDefault(delegate(Player p) { return p.GetZDOID().UserID == __1; });
-        Talker local = (owner != null ? owner : Player.m_localPlayer).GetComponent<Talker>();
+        Talker talker = (owner != null ? owner : Player.m_localPlayer).GetComponent<Talker>();
         Vector3 source = owner != null ? owner.transform.position : __2;
         // Normal chat from beyond the speaker's normal talk distance is dropped. The speaker's
         // live position is used when they can be found, and the sent position otherwise.
-        if (local == null || Vector3.Distance(Player.m_localPlayer.transform.position, source) >= local.m_normalDistance) return false;
+        if (talker == null || Vector3.Distance(Player.m_localPlayer.transform.position, source) >= talker.m_normalDistance) return false;
         // The text is anchored to the speaker's object when it is known.
         if (owner != null) __0 = owner.gameObject;
         return true;
@@ -377,8 +377,8 @@ namespace SyncedWebMap {
       using (var sha = SHA256.Create()) {
         // The hash covers world, type, x, z and name, but not y. Its first 16 bytes form the Guid,
         // so the same pin always yields the same id.
-        byte[] ascii = Wire.Message(0, delegate(BinaryWriter w) { w.Write(ZNet.instance.GetWorldUID()); w.Write((int)p.m_type); w.Write(p.m_pos.x); w.Write(p.m_pos.z); w.Write(p.m_name ?? ""); });
-        byte[] hash = sha.ComputeHash(ascii), id = new byte[16];
+        byte[] fields = Wire.Message(0, delegate(BinaryWriter w) { w.Write(ZNet.instance.GetWorldUID()); w.Write((int)p.m_type); w.Write(p.m_pos.x); w.Write(p.m_pos.z); w.Write(p.m_name ?? ""); });
+        byte[] hash = sha.ComputeHash(fields), id = new byte[16];
         Buffer.BlockCopy(hash, 0, id, 0, 16);
         return new Guid(id).ToString("N");
       }
