@@ -284,8 +284,8 @@ public sealed class Plugin : BaseUnityPlugin
             foreach (Image image in nativeSlot.GetComponentsInChildren<Image>(true))
                 if (image.transform.name != "res_icon" && image.sprite) { background = image; break; }
         if (!background) throw new InvalidOperationException("Native requirement slot has no background Image.");
-        Image rootMask = card.rect.gameObject.AddComponent<Image>();
-        CopyImage(background, rootMask); rootMask.raycastTarget = false;
+        Image cardBackground = card.rect.gameObject.AddComponent<Image>();
+        CopyImage(background, cardBackground); cardBackground.raycastTarget = false;
         float rowSize = ((RectTransform)nativeSlot.transform).rect.width;
         if (rowSize <= 0) rowSize = gui.m_playerGrid.m_elementSpace;
         float x = 6;
@@ -377,13 +377,13 @@ public sealed class Plugin : BaseUnityPlugin
         long possible = needs.Count == 0 ? 0 : int.MaxValue;
         if (card.recipe.m_requireOnlyOneIngredient)
         {
-            possible = 0; HashSet<string> made = new();
+            possible = 0; HashSet<string> counted = new();
             foreach (ResourceSlot slot in card.resources)
             {
                 string item = slot.requirement.m_resItem.m_itemData.m_shared.m_name;
                 // Several requirements may name the same item; only the first one is counted for
                 // that item.
-                if (!made.Add(item)) continue;
+                if (!counted.Add(item)) continue;
                 int want = slot.requirement.GetAmount(card.pin.quality);
                 Dictionary<int, int> byQuality = new(); 
                 foreach (ItemDrop.ItemData carried in inventory.GetAllItems())
@@ -397,8 +397,8 @@ public sealed class Plugin : BaseUnityPlugin
                     // * multiplier) plus the requirement's extra amount; an upgrade always yields
                     // one item per batch. Example: amount 2, multiplier 0.5, Q 3 gives 2 + 2 +
                     // extra.
-                    int extra = card.pin.upgrade ? 1 : card.recipe.m_amount + Mathf.CeilToInt((quality.Key - 1) * card.recipe.m_amount * card.recipe.m_qualityResultAmountMultiplier) + slot.requirement.m_extraAmountOnlyOneIngredient;
-                    possible += (long)(quality.Value / want) * extra;
+                    int perBatch = card.pin.upgrade ? 1 : card.recipe.m_amount + Mathf.CeilToInt((quality.Key - 1) * card.recipe.m_amount * card.recipe.m_qualityResultAmountMultiplier) + slot.requirement.m_extraAmountOnlyOneIngredient;
+                    possible += (long)(quality.Value / want) * perBatch;
                 }
             }
         }
