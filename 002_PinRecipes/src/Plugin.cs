@@ -291,38 +291,38 @@ public sealed class Plugin : BaseUnityPlugin
         float x = 6;
         if (resource == null)
         {
-        GameObject clone = Instantiate(gui.m_playerGrid.m_elementPrefab, card.rect, false);
-        clone.SetActive(false);
-        InventoryElement element = clone.GetComponent<InventoryElement>();
-        if (!element) throw new InvalidOperationException("Native inventory slot has no InventoryElement.");
-        DisableInteraction(clone);
-        foreach (Image image in clone.GetComponentsInChildren<Image>(true))
-            if (image != element.m_icon) image.enabled = false;
-        RectTransform backdrop = NewRect("SlotBackground", clone.transform);
-        backdrop.anchorMin = Vector2.zero; backdrop.anchorMax = Vector2.one;
-        backdrop.offsetMin = backdrop.offsetMax = Vector2.zero;
-        Image backdropImage = backdrop.gameObject.AddComponent<Image>();
-        CopyImage(background, backdropImage); backdropImage.raycastTarget = false;
-        backdrop.SetAsFirstSibling();
-        Hide(element.m_equiped); Hide(element.m_queued); Hide(element.m_noteleport); Hide(element.m_food); Hide(element.m_durability); Hide(element.m_dropFocus);
-        if (element.m_selected) element.m_selected.SetActive(false);
-        Transform binding = clone.transform.Find("binding"); if (binding) binding.gameObject.SetActive(false);
-        ItemDrop.ItemData item = recipe.m_item.m_itemData.Clone();
-        // Stored variants are clamped to the item's icon count, so an out-of-range value still
-        // shows an icon.
-        item.m_variant = Mathf.Clamp(pin.variant, 0, item.m_shared.m_icons.Length - 1);
-        element.m_icon.sprite = item.GetIcon(); element.m_icon.color = Color.white; element.m_icon.gameObject.SetActive(true);
-        element.m_quality.text = pin.quality.ToString(); element.m_quality.gameObject.SetActive(pin.upgrade);
-        element.m_amount.text = ""; element.m_amount.gameObject.SetActive(true);
-        card.amount = element.m_amount;
-        RectTransform slot = (RectTransform)clone.transform;
-        float originalSlot = slot.rect.width;
-        if (originalSlot <= 0) originalSlot = gui.m_playerGrid.m_elementSpace;
-        Place(slot, 6, 6, originalSlot, originalSlot);
-        // The cloned slot is scaled so its width matches the requirement slot size.
-        slot.localScale = Vector3.one * (rowSize / Mathf.Max(1, originalSlot));
-        clone.SetActive(true);
-        x += rowSize + 12;
+            GameObject clone = Instantiate(gui.m_playerGrid.m_elementPrefab, card.rect, false);
+            clone.SetActive(false);
+            InventoryElement element = clone.GetComponent<InventoryElement>();
+            if (!element) throw new InvalidOperationException("Native inventory slot has no InventoryElement.");
+            DisableInteraction(clone);
+            foreach (Image image in clone.GetComponentsInChildren<Image>(true))
+                if (image != element.m_icon) image.enabled = false;
+            RectTransform backdrop = NewRect("SlotBackground", clone.transform);
+            backdrop.anchorMin = Vector2.zero; backdrop.anchorMax = Vector2.one;
+            backdrop.offsetMin = backdrop.offsetMax = Vector2.zero;
+            Image backdropImage = backdrop.gameObject.AddComponent<Image>();
+            CopyImage(background, backdropImage); backdropImage.raycastTarget = false;
+            backdrop.SetAsFirstSibling();
+            Hide(element.m_equiped); Hide(element.m_queued); Hide(element.m_noteleport); Hide(element.m_food); Hide(element.m_durability); Hide(element.m_dropFocus);
+            if (element.m_selected) element.m_selected.SetActive(false);
+            Transform binding = clone.transform.Find("binding"); if (binding) binding.gameObject.SetActive(false);
+            ItemDrop.ItemData item = recipe.m_item.m_itemData.Clone();
+            // Stored variants are clamped to the item's icon count, so an out-of-range value still
+            // shows an icon.
+            item.m_variant = Mathf.Clamp(pin.variant, 0, item.m_shared.m_icons.Length - 1);
+            element.m_icon.sprite = item.GetIcon(); element.m_icon.color = Color.white; element.m_icon.gameObject.SetActive(true);
+            element.m_quality.text = pin.quality.ToString(); element.m_quality.gameObject.SetActive(pin.upgrade);
+            element.m_amount.text = ""; element.m_amount.gameObject.SetActive(true);
+            card.amount = element.m_amount;
+            RectTransform slot = (RectTransform)clone.transform;
+            float originalSlot = slot.rect.width;
+            if (originalSlot <= 0) originalSlot = gui.m_playerGrid.m_elementSpace;
+            Place(slot, 6, 6, originalSlot, originalSlot);
+            // The cloned slot is scaled so its width matches the requirement slot size.
+            slot.localScale = Vector3.one * (rowSize / Mathf.Max(1, originalSlot));
+            clone.SetActive(true);
+            x += rowSize + 12;
         }
         Piece.Requirement[] requirements = resource == null ? recipe.m_resources : new[] { new Piece.Requirement { m_resItem = resource, m_amount = pin.resourceAmount } };
         foreach (Piece.Requirement req in requirements)
